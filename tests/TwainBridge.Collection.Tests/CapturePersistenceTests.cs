@@ -23,10 +23,14 @@ public sealed class CapturePersistenceTests : IDisposable
     private static byte[] Faulty(byte[] tiff, string fault)
     {
         int ifd = BitConverter.ToInt32(tiff, 4), next = ifd + 2 + 12 * BitConverter.ToUInt16(tiff, ifd);
+        if (fault == "rotated tiff")
+        {
+            for (int entry = ifd + 2; entry < next; entry += 12)
+                if (BitConverter.ToUInt16(tiff, entry) == 0x0112) tiff[entry + 8] = 6;
+            return tiff;
+        }
         byte[] page = tiff[ifd..(next + 4)];
-        for (int entry = ifd + 2; entry < next; entry += 12)
-            if (fault == "rotated tiff" && BitConverter.ToUInt16(tiff, entry) == 0x0112) tiff[entry + 8] = 6;
-        if (fault == "two-page tiff") BitConverter.TryWriteBytes(tiff.AsSpan(next), tiff.Length);
+        BitConverter.TryWriteBytes(tiff.AsSpan(next), tiff.Length);
         return [.. tiff, .. page];
     }
 
