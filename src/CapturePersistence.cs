@@ -58,8 +58,8 @@ public sealed class CapturePersistence
 
         byte[] retainedBytes = File.ReadAllBytes(retained);
         string format = CaptureRasterAdmission.Admit(retainedBytes, native);
-        using var sr = new MemoryStream(retainedBytes, false);
-        using var src = Image.FromStream(sr, false, true);
+        using var retainedStream = new MemoryStream(retainedBytes, false);
+        using var src = Image.FromStream(retainedStream, false, true);
         var expectedGuid = format switch
         {
             "png" => ImageFormat.Png.Guid,
