@@ -104,11 +104,11 @@ public sealed class CapturePersistence
             }
 
             string pngPath = basePath + ".png";
-            using (var thumbFile = new FileStream(pngPath + ".tmp", FileMode.CreateNew,
+            using (var pngFile = new FileStream(pngPath + ".tmp", FileMode.CreateNew,
                 FileAccess.Write, FileShare.None))
             {
-                io.EncodePng(bmp, thumbFile);
-                io.Flush(thumbFile);
+                io.EncodePng(bmp, pngFile);
+                io.Flush(pngFile);
             }
             io.Move(pngPath + ".tmp", pngPath);
             ledger.Published(pngPath);
